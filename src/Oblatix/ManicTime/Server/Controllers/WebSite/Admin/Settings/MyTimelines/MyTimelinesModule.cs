@@ -1,0 +1,15 @@
+using Autofac;
+
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines
+{
+	public class MyTimelinesModule : Module
+	{
+		/// <summary>
+		/// One service instance per lifetime scope, so it is shared within a scope.
+		/// </summary>
+		protected override void Load(ContainerBuilder builder)
+		{
+			builder.RegisterType<MyTimelinesControllerService>().InstancePerLifetimeScope();
+		}
+	}
+}

@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+public static class UserServiceExtensions
+{
+    /// <summary>
+    /// Single-user form of the batch call. Single() throws unless the batch result holds exactly
+    /// one entry.
+    /// </summary>
+    public static async Task<IReadOnlySet<ServerUserOperation>> GetAllowedOperationsAsync(this IUserService userService, ServerUser user, int currentUserId, CancellationToken cancellationToken = default)
+    {
+        var result = await userService.GetAllowedOperationsAsync([user], currentUserId, cancellationToken: cancellationToken).ConfigureAwait(false);
+        return result.Single().Value;
+    }
+}
