@@ -30,8 +30,8 @@ internal static partial class CryptoUtil
         return hash.ToString(CultureInfo.InvariantCulture);
     }
 
-    // removes every character of sUnwanted from the input
-    public static string RemoveCharacters(string sDirty, string sUnwanted)
+    // keeps only the characters of sWanted, so separators and whitespace drop out of the input
+    public static string RemoveCharacters(string sDirty, string sWanted)
     {
         if (sDirty is null)
         {
@@ -42,7 +42,7 @@ internal static partial class CryptoUtil
         for (int i = 0; i < sDirty.Length; i++)
         {
             char c = sDirty[i];
-            if (sUnwanted.IndexOf(c) < 0)
+            if (sWanted.IndexOf(c) >= 0)
             {
                 sb.Append(c);
             }
@@ -53,13 +53,13 @@ internal static partial class CryptoUtil
     public static byte[] ReadBase64Element(System.Xml.XmlReader r)
     {
         string s = r.ReadElementString();
-        return Convert.FromBase64String(RemoveCharacters(s, "=ABCDEFGHIJKLMNOPQRSTUVWXYZabcefghijklmnopqrstuvwxyz0123456789+/"));
+        return Convert.FromBase64String(RemoveCharacters(s, "=ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/"));
     }
 
     public static byte[] ReadNamedBase64Element(System.Xml.XmlReader r, string s)
     {
         string t = r.ReadElementString(s);
-        return Convert.FromBase64String(CryptoUtil.RemoveCharacters(t, "=ABCDEFGHIJKLMNOPQRSTUVWXYZabcefghijklmnopqrstuvwxyz0123456789+/"));
+        return Convert.FromBase64String(CryptoUtil.RemoveCharacters(t, "=ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/"));
     }
 
     public static void WriteBase64Element(System.Xml.XmlWriter w, string s, byte[] data)

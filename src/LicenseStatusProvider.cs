@@ -33,7 +33,7 @@ internal class LicenseStatusProvider
             return LicenseInfo.rqw;
         }
 
-        ReportOptions options = _criteriaFactory.__n71394a12a41de5bfdcc1a7e6(period.Start, period.End);
+        ReportOptions options = _criteriaFactory.Create(period.Start, period.End);
         if (options == null)
         {
             // Range periods depend on the factory; when it gives no options, the result is null as

@@ -16,7 +16,7 @@ internal class LicensedCriteriaFactory : CriteriaFactory
 		this.appSettings = appSettings;
 	}
 
-	public ReportOptions Create(string serverIdentifier, string licenseKey)
+	public override ReportOptions Create(string serverIdentifier, string licenseKey)
 	{
 		DateOnly? daysBeforeSoftExpirationConfigurationOverride = appSettings.GetSnapshot().Get<DateOnly>(StringTable.ywo(22608));
 		ProductLicense license = licenseProvider.ValidateLicenseKey(settingsXml, licenseKey);
@@ -29,7 +29,7 @@ internal class LicensedCriteriaFactory : CriteriaFactory
 		{
 			return null;
 		}
-		return new((DateOnly?)((info.ExpirationDate < daysBeforeSoftExpirationConfigurationOverride) ? daysBeforeSoftExpirationConfigurationOverride : info.ExpirationDate), info.ExpirationDate, info.LicenseCount, LicenseKeyHashGenerator.GenerateHash(licenseKey));
+		return new((DateOnly?)((info.ExpirationDate < daysBeforeSoftExpirationConfigurationOverride) ? daysBeforeSoftExpirationConfigurationOverride : info.ExpirationDate) < DateOnly.FromDateTime(DateTime.Today), info.ExpirationDate, info.LicenseCount, LicenseKeyHashGenerator.GenerateHash(licenseKey));
 	}
 
 	private class LicenseInfo

@@ -13,4 +13,10 @@ internal static class LogMessages
 	public static string WriteErrorFormat = string.Empty;
 
 	public static string WriteErrorTitle = string.Empty;
+
+	public static string EncryptedString = "EncryptedString";
+
+	public static string InvalidFileRemoval = "{1} could not be deleted: {0}";
+
+	public static string TraceSwitch = "Licensing";
 }

@@ -1,9 +1,5 @@
 using System.Security.Cryptography;
-using Oblatix.ManicTime.Server.ServiceContracts.Users;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Settings.Bootstrap;
-using Oblatix.ManicTime.Server.Settings.Bootstrap.Setup;
-using Oblatix.ManicTime.Server.Settings.Validation;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Extensions.Configuration;
@@ -41,7 +37,7 @@ public partial class UserService : IUserService
 		await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
 	}
 
-	public async Task<ServerUser?> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken)
+	public async Task<ServerUser?> SetPrimaryTeamInternalAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken)
 	{
 		using var p = Profiler.Task($"{nameof(UserService)}.{nameof(SetPrimaryTeamAsync)}");
 		var user = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserId(userId), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
@@ -58,7 +54,7 @@ public partial class UserService : IUserService
 		return user;
 	}
 
-	public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
+	public async Task<ServerUser?> UnlockUserInternalAsync(IUserSource user, CancellationToken cancellationToken)
 	{
 		using var p = Profiler.Task($"{nameof(UserService)}.{nameof(UnlockUserAsync)}");
 		// The cast throws InvalidCastException for any other IUserSource, before the argument
@@ -100,24 +96,14 @@ public partial class UserService : IUserService
 	/// <summary>
 	/// Updates user name from all users' active directory.
 	/// </summary>
-	public async Task UpdateNamesFromActiveDirectory(IEnumerable<ServerUser> users, CancellationToken cancellationToken)
+	public async Task UpdateUserDetailsFromActiveDirectoryInternalAsync(IEnumerable<ServerUser> users, CancellationToken cancellationToken)
 	{
-		using var p = Profiler.Task($"{nameof(UserService)}.{nameof(UpdateNamesFromActiveDirectory)}");
+		using var p = Profiler.Task($"{nameof(UserService)}.{nameof(UpdateUserDetailsFromActiveDirectoryInternalAsync)}");
 		// Users are updated one after another; an exception for one user stops the loop, and users
 		// already saved stay saved.
 		foreach (var user in users)
 		{
-			await UpdateUserDetailsFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
+			await UpdateNameFromActiveDirectory(user, cancellationToken).ConfigureAwait(false);
 		}
-	}
-
-	private async Task UpdateUserDetailsFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
-	{
-		using var p = Profiler.Task($"{nameof(UserService)}.{nameof(UpdateUserDetailsFromActiveDirectoryAsync)}");
-		// The cast throws InvalidCastException unless the user is a WindowsUser. The directory
-		// lookup does not take the cancellation token.
-		var userDetails = await GetUserDetailsFromActiveDirectoryAsync((WindowsUser)user);
-		var update = user.SetActiveDirectoryValues(userDetails);
-		await _userDatabase.SaveAsync(update, cancellationToken).ConfigureAwait(false);
 	}
 }

@@ -1,14 +1,11 @@
 using System.Diagnostics.CodeAnalysis;
-using Oblatix.ManicTime.Server.Monitoring;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Commands;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Workers;
 
 namespace Oblatix.ManicTime.Server.Users;
 

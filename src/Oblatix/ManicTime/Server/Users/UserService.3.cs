@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Extensions.Logging;
@@ -11,7 +12,7 @@ namespace Oblatix.ManicTime.Server.Users
     public partial class UserService : IUserService
     {
         
-        public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
+        public async Task<ServerUser> CreateUserInternalAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
         {
             using (Profiler.Task(nameof(UserService) + "." + nameof(CreateUserAsync)))
             {
@@ -25,7 +26,7 @@ namespace Oblatix.ManicTime.Server.Users
                 }
                 // Only the hash of the lock secret is kept on the new user.
                 var lockSecret = SecretHasher.Hash(source.LockSecret);
-                var isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+                var isUserCountBelowLicenseLimit = await IsNewUserCreationLimitExceeded(cancellationToken).ConfigureAwait(false);
                 var user = ServerUser.CreateNew("ManicTime", 
                     source.UserKey,
                     source.Username, 
@@ -112,9 +113,9 @@ namespace Oblatix.ManicTime.Server.Users
             var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
             // Whether the user count is below the licence limit changes which operations are
             // offered.
-            var connectedUsersMode = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+            var connectedUsersMode = await IsNewUserCreationLimitExceeded(cancellationToken).ConfigureAwait(false);
             var usersBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, connectedUsersMode));
-            return usersBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
+            return usersBuilder.Build(user).Contains(serverUserOperation);
         }
     }
 }

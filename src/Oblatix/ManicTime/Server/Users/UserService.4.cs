@@ -1,16 +1,7 @@
-using Oblatix.ExpressionMapper;
-using Oblatix.ManicTime.Breadcrumbs;
-using Oblatix.ManicTime.Server.Configurations.Admin.Models.UserValidation;
-using Oblatix.ManicTime.Server.Controllers.WebSite.CodeGeneration;
-using Oblatix.ManicTime.Server.Controllers.WebSite.Users.Models;
-using Oblatix.ManicTime.Server.Services.General;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Shared.Extensions;
-using Oblatix.ManicTime.Server.Widgets.Common.Models;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Collections;
-using Oblatix.ManicTime.Shared.Debugging;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Profiling;
@@ -27,7 +18,7 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    public async Task User_DeleteAsync(int userId, CancellationToken cancellationToken = default)
+    public async Task DeleteSingleAsync(int userId, CancellationToken cancellationToken = default)
     {
         using (Profiler.Task("UserService.Delete"))
         {
@@ -40,7 +31,7 @@ public partial class UserService : IUserService
                 serverUser = await _userDatabase.SaveAsync(serverUser.Delete(), cancellationToken).ConfigureAwait(false);
                 // References are cleaned up only when this call performs the delete; an already
                 // deleted or unknown user id is a silent no-op, so repeat calls do nothing.
-                await RemoveAllUserReferencesAsync(serverUser, cancellationToken).ConfigureAwait(false);
+                await DeleteAsync(serverUser, cancellationToken).ConfigureAwait(false);
             }
         }
     }

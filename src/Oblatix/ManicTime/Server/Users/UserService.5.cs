@@ -16,7 +16,7 @@ public partial class UserService : IUserService
         var authenticationType = appSettingsSnapshot.AuthenticationType();
 
         // Computed once for the whole batch instead of per user.
-        var isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync (cancellationToken).ConfigureAwait (false);
+        var isUserCountBelowLicenseLimit = await IsNewUserCreationLimitExceeded (cancellationToken).ConfigureAwait (false);
 
         var usersOperationBuilder = new UsersAllowedOperationsBuilder (
             new UserAllowedOperationsBuilder (authenticationType, currentUserId, isUserCountBelowLicenseLimit));
@@ -26,7 +26,7 @@ public partial class UserService : IUserService
     }
 
     [SuppressMessage ("Design", "CA1031: Do not catch general exception types", Justification = "<Pending>")]
-    public async Task<ServerUser> GetAsync (IUserSource userSource, CancellationToken cancellationToken)
+    public async Task<ServerUser> GetAsyncInternal (IUserSource userSource, CancellationToken cancellationToken)
     {
         using var profile = Profiler.Task ($"{nameof (UserService)}.{nameof (GetAsync)}");
 
@@ -40,7 +40,7 @@ public partial class UserService : IUserService
     }
 
     [SuppressMessage ("Design", "CA1031: Do not catch general exception types", Justification = "<Pending>")]
-    public async Task<GetOrCreateUserResult> GetOrCreateUserAsync (IUserSource userSource,
+    public async Task<GetOrCreateUserResult> GetOrCreateUserAsyncInternal (IUserSource userSource,
         CancellationToken cancellationToken)
     {
         using var profile = Profiler.Task ($"{nameof (UserService)}.{nameof (GetOrCreateUserAsync)}");
@@ -75,7 +75,7 @@ public partial class UserService : IUserService
 
             // When licence seats are full the new user is still saved, but archived, so sign-in
             // records the user without consuming a seat.
-            var isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync (cancellationToken).ConfigureAwait (false);
+            var isUserCountBelowLicenseLimit = await IsNewUserCreationLimitExceeded (cancellationToken).ConfigureAwait (false);
             if (!isUserCountBelowLicenseLimit)
             {
                 serverUser = serverUser.Archive();

@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Server.Users
 {
-	using Oblatix.ManicTime.License;
 	using Oblatix.ManicTime.Shared.Users;
 	using System;
 	using System.Collections.Generic;
@@ -11,7 +10,7 @@ namespace Oblatix.ManicTime.Server.Users
 
 	public partial class UserService : IUserService
 	{
-		public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
+		public async Task<ServerUser[]> GetOrCreateUsersAsyncInternal(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
 		{
 			using (Profiler.Task("UserService.GetOrCreateUsersAsync"))
 			{
@@ -34,12 +33,12 @@ namespace Oblatix.ManicTime.Server.Users
 		/// </summary>
 		public async Task<bool> IsNewUserCreationLimitExceeded(CancellationToken cancellationToken)
 		{
-			var license = this._licenseReader.Get();
+			var license = this._licenseReader.Resolve();
 			var users = await this._userDatabase.GetAsync(UserDatabaseQuery.All with {IncludeArchived = false}, cancellationToken).ConfigureAwait(false);
-			return users.Length < (license?.Limits.MaxUsers ?? 1);
+			return users.Length < (license?.TrialLicense.Count ?? 1);
 		}
 
-		public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
+		public async Task<ServerUser> LockUserInternalAsync(IUserSource user, CancellationToken cancellationToken)
 		{
 			using (Profiler.Task("UserService.LockUserAsync"))
 			{
@@ -75,7 +74,7 @@ namespace Oblatix.ManicTime.Server.Users
 				var userSources = await this._userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, cancellationToken).ConfigureAwait(false);
 				foreach (var serverUser in userSources.Where(a=>a.Deleted))
 				{
-					await this.RemoveAllUserReferencesAsync(serverUser, cancellationToken).ConfigureAwait(false);
+					await this.DeleteAsync(serverUser, cancellationToken).ConfigureAwait(false);
 				}
 			}
 		}

@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Server.Audit;
 using Oblatix.ManicTime.Server.Data;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.Screenshots;
@@ -6,10 +5,7 @@ using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Teams;
-using Oblatix.ManicTime.Shared.TimelineDatabase;
-using Oblatix.ManicTime.Shared.TimelineDatabase.SyncedChanges;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Extensions.Logging;
 using System;
@@ -66,7 +62,7 @@ namespace Oblatix.ManicTime.Server.Users
                         await _teamDatabase.SaveAsync(team.RemoveMember(user.UserId), cancellationToken).ConfigureAwait(false);
                 }
 
-                await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+                await CleanUpCustomWorkTimesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
                 await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
 
                 using (var settingsUpdater = await _globalAppSettings.GetUpdaterAsync([new SettingsScope("User", user.UserId.ToString())], cancellationToken: cancellationToken).ConfigureAwait(false))

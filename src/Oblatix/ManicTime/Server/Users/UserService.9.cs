@@ -2,18 +2,11 @@ using System.Runtime.CompilerServices;
 using System;
 using System.Threading.Tasks;
 using Autofac;
-using Oblatix.ManicTime.Server.Controllers.WebSite.Base;
-using Oblatix.ManicTime.Server.Email;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DataAccess;
-using Oblatix.ManicTime.Shared.DataAccess.Sql;
-using Oblatix.ManicTime.Shared.Email;
-using Oblatix.ManicTime.Shared.Extensions;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Validation;
 
 namespace Oblatix.ManicTime.Server.Users;
 
@@ -23,7 +16,7 @@ public partial class UserService : IUserService
     /// Keeps one account per username and gives each other account in the group an "_old" name,
     /// saving and logging one account at a time.
     /// </summary>
-    public async Task RenameDuplicateUsernames(CancellationToken cancellationToken)
+    public async Task RenameDuplicateUsernamesInternalAsync(CancellationToken cancellationToken)
     {
         using var _ = Profiler.Task("UserService.RenameDuplicateUsernames");
         ServerUser[] users = await _userDatabase.GetAllUsersAsync(cancellationToken)

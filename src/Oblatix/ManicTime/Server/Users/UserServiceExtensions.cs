@@ -14,7 +14,7 @@ public static class UserServiceExtensions
     /// </summary>
     public static async Task<IReadOnlySet<ServerUserOperation>> GetAllowedOperationsAsync(this IUserService userService, ServerUser user, int currentUserId, CancellationToken cancellationToken = default)
     {
-        var result = await userService.GetAllowedOperationsAsync([user], currentUserId, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var result = await userService.GetAllowedUserOperationsRangeForUsers([user], currentUserId, cancellationToken: cancellationToken).ConfigureAwait(false);
         return result.Single().Value;
     }
 }

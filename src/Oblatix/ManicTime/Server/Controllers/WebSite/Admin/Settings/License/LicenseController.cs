@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.Configuration;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License.Infralution;
-using Oblatix.ManicTime.Server.Managers;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared;
 using Microsoft.AspNetCore.Authorization;
@@ -47,7 +46,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
 
 			// A trial exposes only its quantity. Name, key, date and hash are returned only for a
 			// full license.
-			if (configurationLicense.License.Kind == LicenseType.Trial)
+			if (configurationLicense.License.Kind == PeriodKind.Unlimited)
 			{
 				return new LicenseViewModel
 				{
@@ -82,7 +81,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
 			try
 			{
 				// Surrounding whitespace is trimmed before the lookup. Null input stays null.
-				var license = _licenseDataProvider.GetLicense(licenseName?.Trim(), licenseKey?.Trim());
+				var license = _licenseDataProvider.Create(licenseName?.Trim(), licenseKey?.Trim());
 
 				if (license == null)
 					return LicenseCheckResult.InvalidLicenseKey;

@@ -58,7 +58,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Screenshot
                 {
                     using var settings = await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
                     settings.SetScreenshotsSettings(
-                        new ScreenshotsSettings(Enabled: true, Dir: isPathDefault ? null : path, KeepDays: null, daysLimitValue, KeepSynchronizedWithSettings: true));
+                        new ScreenshotsSettings(Enabled: true, Dir: isPathDefault ? null : path, KeepDays: daysLimitValue, null, KeepSynchronizedWithSettings: true));
                     await settings.CommitAsync(CancellationToken.None);
                 }
                 else
