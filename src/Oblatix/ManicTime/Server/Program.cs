@@ -99,7 +99,12 @@ public static class Program
 
     public static WebApplication BuildWebApplication(string[] args, IContainer applicationContainer)
     {
-        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions
+        {
+            Args = args,
+            ApplicationName = typeof(Program).Assembly.GetName().Name,
+            ContentRootPath = AppContext.BaseDirectory,
+        });
         builder.Host.UseServiceProviderFactory(new AutofacChildLifetimeScopeServiceProviderFactory(applicationContainer));
         // The application container's log providers serve the web host too.
         builder.Logging.ClearProviders();
