@@ -28,7 +28,7 @@ namespace Oblatix.ManicTime.Server.Users
 		}
 
 		/// <summary>
-		/// Returns true while the non-archived user count is below the licence's MaxUsers. With no
+		/// Returns true while the non-archived user count is below the licence's user count. With no
 		/// licence the limit is 1, so 0 users gives true and 1 gives false.
 		/// </summary>
 		public async Task<bool> IsNewUserCreationLimitExceeded(CancellationToken cancellationToken)
