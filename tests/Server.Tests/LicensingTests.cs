@@ -32,7 +32,7 @@ public class LicensingTests
 
             (await server.Client.PostAsJsonAsync("ui-api/license", new { licenseType = "license", licenseName = "abc123", licenseKey = "ABCD-EFGH" })).EnsureSuccessStatusCode();
             Assert.Equal(HttpStatusCode.NoContent, (await server.Client.GetAsync("ui-api/license")).StatusCode);
-            Assert.Contains("abc123#21471ABCD-EFGH", server.Resolve<GlobalAppSettings>().GetSnapshot().GetClientSettings()!.ToString());
+            Assert.Contains("abc123" + StringTable.ywo(21471) + "ABCD-EFGH", server.Resolve<GlobalAppSettings>().GetSnapshot().GetClientSettings()!.ToString());
         }
     }
 
