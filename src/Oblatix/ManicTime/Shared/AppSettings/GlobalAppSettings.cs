@@ -37,7 +37,11 @@ public class GlobalAppSettings(Database database, IConfiguration configuration, 
     /// <summary>
     /// The global scope, under multitenancy with the current tenant's scope over it.
     /// </summary>
-    public IGlobalAppSettingsSnapshot GetSnapshot() => GetSnapshotForGlobalScope(TenantScopes(), false);
+    public IGlobalAppSettingsSnapshot GetSnapshot()
+    {
+        var global = GetSnapshotForGlobalScope(null, false);
+        return TenantScope(global) is { } tenantScope ? GetSnapshotForGlobalScope([tenantScope], false) : global;
+    }
 
     /// <summary>
     /// The global scope with the given scopes over it, the last one first; the configuration is the
@@ -58,8 +62,7 @@ public class GlobalAppSettings(Database database, IConfiguration configuration, 
     /// </summary>
     public Task<IGlobalAppSettingsUpdater> GetUpdaterAsync(CancellationToken cancellationToken)
     {
-        var tenantScopes = TenantScopes();
-        return GetUpdaterAsync(tenantScopes.Length > 0 ? tenantScopes : [SettingsScope.Global], cancellationToken);
+        return GetUpdaterAsync([TenantScope(GetSnapshotForGlobalScope(null, false)) ?? SettingsScope.Global], cancellationToken);
     }
 
     /// <summary>
@@ -72,11 +75,9 @@ public class GlobalAppSettings(Database database, IConfiguration configuration, 
         return Task.FromResult<IGlobalAppSettingsUpdater>(new Updater(database, target, Load([target]).Keys, new Snapshot(Load(scopes), configuration)));
     }
 
-    private SettingsScope[] TenantScopes()
+    private SettingsScope? TenantScope(IGlobalAppSettingsSnapshot global)
     {
-        return userAccessor.User is { } user && GetSnapshotForGlobalScope(null, false).MultitenancyEnabled()
-            ? [SettingsScopes.User(user.UserId)]
-            : [];
+        return userAccessor.User is { } user && global.MultitenancyEnabled() ? SettingsScopes.User(user.UserId) : null;
     }
 
     private Dictionary<string, JToken> Load(SettingsScope[] scopes)
