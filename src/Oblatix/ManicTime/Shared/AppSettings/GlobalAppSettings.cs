@@ -72,7 +72,11 @@ public class GlobalAppSettings(Database database, IConfiguration configuration, 
     {
         cancellationToken.ThrowIfCancellationRequested();
         var target = scopes[^1];
-        return Task.FromResult<IGlobalAppSettingsUpdater>(new Updater(database, target, Load([target]).Keys, new Snapshot(Load(scopes), configuration)));
+        var stored = Load([target]);
+        var values = Load(scopes[..^1]);
+        foreach (var (key, value) in stored)
+            values[key] = value;
+        return Task.FromResult<IGlobalAppSettingsUpdater>(new Updater(database, target, stored.Keys, new Snapshot(values, configuration)));
     }
 
     private SettingsScope? TenantScope(IGlobalAppSettingsSnapshot global)
