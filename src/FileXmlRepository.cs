@@ -79,9 +79,11 @@ internal class FileXmlRepository : IXmlRepository
         {
             _logger.LogError( ex, "Error reading data protection keys from {Path}", path );
 
-            // A file that cannot be read or decrypted is deleted and never retried. After a key or
-            // IV change, every stored key is removed on the next read.
-            File.Delete( path );
+            // A file that cannot be decrypted is deleted and never retried; one that cannot be read
+            // now (locked by another process, say) is kept for the next read. After a key or IV
+            // change, every stored key is removed on the next read.
+            if ( ex is not IOException and not UnauthorizedAccessException )
+                File.Delete( path );
 
             return null;
         }

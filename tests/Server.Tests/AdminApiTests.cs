@@ -33,6 +33,8 @@ public class AdminApiTests
 
         Assert.Equal(HttpStatusCode.Forbidden, (await server.Client.GetAsync("ui-api/screenshotsSettings")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await server.Client.GetAsync("ui-api/setup")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await server.Client.PostAsync("ui-api/setup", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await server.Client.GetAsync("ui-api/setup/checkUser?clientUsername=admin@example.com")).StatusCode);
     }
 
     [Fact]

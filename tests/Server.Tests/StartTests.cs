@@ -41,11 +41,13 @@ public class StartTests
     }
 
     [Fact]
-    public async Task FileXmlRepository_DeletesAFileThatDoesNotDecrypt_AndRefusesAnUnsafeName()
+    public async Task FileXmlRepository_DeletesAFileThatDoesNotDecrypt_KeepsALockedOne_AndRefusesAnUnsafeName()
     {
         await using var server = await TestServer.StartAsync(web: false);
         var repository = server.Resolve<FileXmlRepository>();
         repository.StoreElement(new XElement("key", new XAttribute("id", "1")), "key-1.a");
+        using (File.Open(Path.Combine(server.DataDir, "DataProtectionKeys", "key-1.a.data-protection.xml"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Empty(repository.GetAllElements());
         var bad = Path.Combine(server.DataDir, "DataProtectionKeys", "bad.data-protection.xml");
         File.WriteAllText(bad, "<key id=\"2\" />");
 

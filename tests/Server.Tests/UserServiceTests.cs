@@ -196,9 +196,9 @@ public class UserServiceTests
 
         var accounts = WriteAccounts(server, ("S-2", "Bob", "Bob", null));
         await using var windows = await TestServer.StartAsync(false, null, "--AuthenticationType", "Windows", "--WindowsAccountsFile", accounts);
-        var windowsNames = await AddNamedUsersAsync(windows, "Windows", "bob", "Bob", "BOB");
+        var windowsNames = await AddNamedUsersAsync(windows, "Windows", "bob", "Bob", "BOB", "Bob");
         await windows.Resolve<UserService>().RenameDuplicateUsernamesAsync(default);
-        Assert.Equal(["bob_old", "Bob", "BOB_old1"], await NamesAsync(windows, windowsNames));
+        Assert.Equal(["bob_old", "Bob", "BOB_old1", "Bob_old2"], await NamesAsync(windows, windowsNames));
     }
 
     [Fact]

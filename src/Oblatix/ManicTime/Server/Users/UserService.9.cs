@@ -37,9 +37,10 @@ public partial class UserService : IUserService
                     : _windowsUserFinder.Find(username);
             // Case matters here although grouping ignores case: a Windows username that differs
             // only in case from every stored name falls back to names[0], which also happens when
-            // no Windows user is found or another sign-in type is active.
+            // no Windows user is found or another sign-in type is active. Of several exact matches
+            // the first is kept.
             ServerUser activeUser = windowsUser is not null
-                ? names.SingleOrDefault(n => n.Username == windowsUser.Username) ?? names[0]
+                ? names.FirstOrDefault(n => n.Username == windowsUser.Username) ?? names[0]
                 : names[0];
             var counter = 0;
             foreach (ServerUser user in names.Where(n => n != activeUser))

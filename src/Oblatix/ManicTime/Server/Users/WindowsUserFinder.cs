@@ -81,7 +81,7 @@ public class WindowsUserFinder : IWindowsUserFinder
         {
             // A new context is created and disposed for each lookup.
             using var ctx = new PrincipalContext(contextType);
-            var user = UserPrincipal.FindByIdentity(ctx, securityIdentifier);
+            using var user = UserPrincipal.FindByIdentity(ctx, securityIdentifier);
             if (user != null)
                 return new UserDetails(user.DisplayName ?? user.Name, user.EmailAddress);
         }
