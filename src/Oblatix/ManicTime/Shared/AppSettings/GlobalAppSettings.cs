@@ -39,8 +39,11 @@ public class GlobalAppSettings(Database database, IConfiguration configuration, 
     /// </summary>
     public IGlobalAppSettingsSnapshot GetSnapshot()
     {
-        var global = GetSnapshotForGlobalScope(null, false);
-        return TenantScope(global) is { } tenantScope ? GetSnapshotForGlobalScope([tenantScope], false) : global;
+        var values = Load([SettingsScope.Global]);
+        if (TenantScope(new Snapshot(values, configuration)) is { } tenantScope)
+            foreach (var (key, value) in Load([tenantScope]))
+                values[key] = value;
+        return new Snapshot(values, configuration);
     }
 
     /// <summary>
