@@ -25,8 +25,8 @@ internal static class AesXmlProtector
         if ( KeyProvider == null || ( IvProvider == null ) )
             throw new InvalidOperationException( "Key and IV have to be specified before calling this method" );
        
-        using var csp = Aes.Create();
-        using var encryptor = csp.CreateEncryptor( KeyProvider(), IvProvider() );
+        using var aes = Aes.Create();
+        using var encryptor = aes.CreateEncryptor( KeyProvider(), IvProvider() );
         using var ms = new MemoryStream();
         using ( var cs = new CryptoStream( ms, encryptor, CryptoStreamMode.Write ) )
         {
@@ -42,10 +42,10 @@ internal static class AesXmlProtector
         if ( KeyProvider == null || ( IvProvider == null ) )
             throw new InvalidOperationException( "Key and IV have to be specified before calling this method" );
 
-        using var csp = Aes.Create();
-        using var encryptor = csp.CreateDecryptor( KeyProvider(), IvProvider() );
+        using var aes = Aes.Create();
+        using var decryptor = aes.CreateDecryptor( KeyProvider(), IvProvider() );
         using var ms = new MemoryStream();
-        using var cs = new CryptoStream( ms, encryptor, CryptoStreamMode.Write );
+        using var cs = new CryptoStream( ms, decryptor, CryptoStreamMode.Write );
         cs.Write( content );
         // This flushes the final block and checks the padding. A wrong key or corrupt data throws
         // here, and GetElement catches it.

@@ -35,9 +35,8 @@ internal class FileXmlRepository : IXmlRepository
         // Only files directly in the folder whose names end in ".data-protection.xml" are read.
         // Files that fail to decrypt come back as null and are dropped.
         return directory.EnumerateFileSystemInfos( "*.data-protection.xml", SearchOption.TopDirectoryOnly )
-            .Select( fi => GetElement( fi.FullName ) )
-            .Where( ee => ee != null )
-            .Cast<XElement>()
+            .Select( file => GetElement( file.FullName ) )
+            .Where( element => element != null )
             .ToArray();
     }
 
@@ -54,7 +53,7 @@ internal class FileXmlRepository : IXmlRepository
 
         // The name becomes part of a file path, so only letters, digits, '_', '-' and '.' are
         // accepted. For example "key-1.a" passes and "../x" is rejected.
-        if ( string.IsNullOrEmpty( friendlyName ) || !friendlyName.All( fc => char.IsLetterOrDigit( fc ) || fc == '_' || fc == '-' || fc == '.' ) )
+        if ( string.IsNullOrEmpty( friendlyName ) || !friendlyName.All( c => char.IsLetterOrDigit( c ) || c == '_' || c == '-' || c == '.' ) )
             throw new InvalidOperationException( "$Unsafe identifier provided: \"" + friendlyName + "\"." );
 
         var directory = GetDirectory();
@@ -66,7 +65,7 @@ internal class FileXmlRepository : IXmlRepository
         // An existing file with the same name is overwritten.
         File.WriteAllBytes( path, AesXmlProtector.EncryptXml( element ) );
 
-        _logger.LogInformation( $"DataProtection key \"{friendlyName}\" stored at \"{path}", Array.Empty<object>() );
+        _logger.LogInformation( $"DataProtection key \"{friendlyName}\" stored at \"{path}" );
     }
 
     private XElement? GetElement( string path )
