@@ -24,8 +24,8 @@ namespace Oblatix.ManicTime.Server.AppInsights
                 // The extended processor is added before sampling so that, for the items it
                 // matches, it can set SamplingPercentage to 100 before sampling runs.
                 if ( settings.ExcludedCategories != null || settings.ExcludedMinSeverityLevel.HasValue )
-                    telemetryProcessorChainBuilder.Use( ( a ) =>
-                        new ExtendedSamplingTelemetryProcessor( a,
+                    telemetryProcessorChainBuilder.Use( next =>
+                        new ExtendedSamplingTelemetryProcessor( next,
                             settings.ExcludedCategories,
                             settings.ExcludedMinSeverityLevel ) );
 
@@ -41,7 +41,7 @@ namespace Oblatix.ManicTime.Server.AppInsights
 
                 var logger = app.ApplicationServices.GetService<ILoggerFactory>().CreateLogger( typeof(AppInsightsConfigurationExtensions).FullName );
 
-                logger.LogInformation( "Sampling enabled: " + settings.ToJson(), Array.Empty<object>() );
+                logger.LogInformation( "Sampling enabled: " + settings.ToJson() );
             }
 
             return app;

@@ -40,8 +40,8 @@ namespace Oblatix.ManicTime.Server.AppInsights
             // Only trace telemetry is checked by severity. A trace with no severity never counts
             // as excluded.
             if ( _excludedMinSeverityLevel.HasValue &&
-                 telemetry is TraceTelemetry tt &&
-                 tt.SeverityLevel >= _excludedMinSeverityLevel )
+                 telemetry is TraceTelemetry traceTelemetry &&
+                 traceTelemetry.SeverityLevel >= _excludedMinSeverityLevel )
                 return true;
             return false;
         }
@@ -49,8 +49,8 @@ namespace Oblatix.ManicTime.Server.AppInsights
         {
             // A null or empty list, or a missing or blank "CategoryName" property, never excludes.
             if ( _excludedCategories != null && _excludedCategories.Any() &&
-                 telemetry is ISupportProperties tp &&
-                 tp.Properties.TryGetValue( "CategoryName", out var categoryName ) &&
+                 telemetry is ISupportProperties telemetryWithProperties &&
+                 telemetryWithProperties.Properties.TryGetValue( "CategoryName", out var categoryName ) &&
                  !string.IsNullOrWhiteSpace( categoryName ) )
             {
                 // This is a case-insensitive prefix match. For example "Oblatix" matches
