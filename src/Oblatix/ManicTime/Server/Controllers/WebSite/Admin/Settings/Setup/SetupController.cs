@@ -64,15 +64,15 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
                 if (settings.AuthenticationType() != "ManicTime")
                 {
                     // Check Windows user
-                    var m = clientUsername.Split('\\');
-                    if (m.Length != 2)
+                    var machineAndUser = clientUsername.Split('\\');
+                    if (machineAndUser.Length != 2)
                         return ClientValidStatus.Invalid;
                     if (!updateClientPassword)
                     {
                         var deploymentSettings = _globalAppSettings.GetSnapshot().GetDeploymentContent();
                         clientPassword = deploymentSettings?.Server?.Password;
                     }
-                    return CheckWindowsUser(m[0], m[1], clientPassword) ? ClientValidStatus.Valid : ClientValidStatus.Invalid;
+                    return CheckWindowsUser(machineAndUser[0], machineAndUser[1], clientPassword) ? ClientValidStatus.Valid : ClientValidStatus.Invalid;
                 }
 
                 var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", clientUsername.ToLower()), cancellationToken);
@@ -99,19 +99,16 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
             Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
 
             var deploymentContentDto = _globalAppSettings.GetSnapshot().GetDeploymentContent() ?? new DeploymentFileDto();
-            var d = deploymentContentDto;
-            var serverDto = d.Server ??= new ClientSettingsServerDto();
+            var serverDto = deploymentContentDto.Server ??= new ClientSettingsServerDto();
             serverDto.Url ??= $"{Request.Scheme}://{Request.Host}";
             deploymentContentDto._override = "forbid";
 
-            var jsonDto = Json(deploymentContentDto, new JsonSerializerSettings()
+            return Json(deploymentContentDto, new JsonSerializerSettings()
             {
                 Formatting = Formatting.Indented,
                 NullValueHandling = NullValueHandling.Ignore,
                 ContractResolver = new CamelCasePropertyNamesContractResolver(),
             });
-
-            return jsonDto;
         }
 
         [SupportedOSPlatform("windows")]
