@@ -34,7 +34,7 @@ namespace Oblatix.ManicTime.Server.Users
                     null, 
                     null, null, null, 
                     lockSecret, 
-                    1, null);
+                    ServerUser.ActiveStatus, null);
                 // Over the seat limit the user is still created and saved, but archived, so it
                 // does not take an active seat.
                 if (!isUserCountBelowLicenseLimit)
@@ -113,8 +113,8 @@ namespace Oblatix.ManicTime.Server.Users
             var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
             // Whether the user count is below the licence limit changes which operations are
             // offered.
-            var connectedUsersMode = await IsNewUserCreationLimitExceeded(cancellationToken).ConfigureAwait(false);
-            var usersBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, connectedUsersMode));
+            var isUserCountBelowLicenseLimit = await IsNewUserCreationLimitExceeded(cancellationToken).ConfigureAwait(false);
+            var usersBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, isUserCountBelowLicenseLimit));
             return usersBuilder.Build(user).Contains(serverUserOperation);
         }
     }

@@ -70,11 +70,11 @@ public partial class UserService : IUserService
         // Delete user timelines
         var allTimelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
         var userTimelines = allTimelines.Where(r => r.UserId == userId);
-        foreach (var tl in userTimelines)
+        foreach (var timeline in userTimelines)
         {
             // Each owned timeline is deleted one at a time, with "DeleteUser" passed to the delete
             // call.
-            await _timelineService.DeleteTimelineAsync(tl.TimelineKey, "DeleteUser", null, cancellationToken).ConfigureAwait(false);
+            await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser", null, cancellationToken).ConfigureAwait(false);
         }
     }
 

@@ -12,7 +12,7 @@ public partial class UserService : IUserService
 {
     public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
     {
-        using var profiled = Profiler.Task("UserService.RemoveAllExpiredPasswordResetsAsync", null);
+        using var profiled = Profiler.Task("UserService.RemoveAllExpiredPasswordResetsAsync");
 
         var users = await _userDatabase.GetAsync(UserDatabaseQuery.All, cancellationToken).ConfigureAwait(false);
         var usersWithExpiredPasswordReset =

@@ -110,14 +110,10 @@ public partial class UserService : IUserService
 
         var serverUsersToReturn = new List<ServerUser>();
 
-        using var enumerator = userSources.GetEnumerator();
-
         // Users are processed one at a time, in input order, each under its own lock. An exception
         // stops the loop and discards the users already gathered.
-        while (enumerator.MoveNext())
+        foreach (var userSource in userSources)
         {
-            var userSource = enumerator.Current;
-
             var getOrCreateUserResult = await GetOrCreateUserAsync (userSource, cancellationToken).ConfigureAwait (false);
 
             serverUsersToReturn.Add (getOrCreateUserResult.ServerUser);

@@ -72,10 +72,10 @@ public partial class UserService : IUserService
 
 		// This lookup ignores the caller's token and always runs to completion with
 		// CancellationToken.None; only the save below can be cancelled.
-		var usersEnumerable = await _userDatabase.GetAsync(
+		var users = await _userDatabase.GetAsync(
 			UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey),
 			CancellationToken.None).ConfigureAwait(false);
-		var dbUser = usersEnumerable.SingleOrDefault();
+		var dbUser = users.SingleOrDefault();
 		// The caller supplies the lock secret in encoded form, so the stored raw secret is encoded
 		// before comparing. A missing user, an account with no lock secret, or a mismatch all
 		// return null rather than throwing, so callers cannot tell which check failed.

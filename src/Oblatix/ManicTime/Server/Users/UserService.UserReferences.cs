@@ -26,7 +26,7 @@ namespace Oblatix.ManicTime.Server.Users
             {
                 // The steps inside this block run under a context scoped to this user. The steps
                 // after it run once that context has been disposed.
-                using (var userCtx = _userContextScopeFactory.Create(new UserContext(user, AuthorizationToken.NotSet, SettingsScopes.User(user.UserId))))
+                using (_userContextScopeFactory.Create(new UserContext(user, AuthorizationToken.NotSet, SettingsScopes.User(user.UserId))))
                 {
                     await DeleteUserTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
                     await _serverRoleDatabase.RemoveUserFromAllServerRolesAsync(user.UserId, cancellationToken);

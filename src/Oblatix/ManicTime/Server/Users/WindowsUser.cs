@@ -41,16 +41,13 @@ public class WindowsUser(string securityId, string username, Func<string, Cancel
     /// </summary>
     public async Task<UserDetails?> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken)
     {
-        UserDetails? result;
         // The linked source lives until the awaited lookup finishes, so the timeout covers the
         // whole call.
-        using var linkedCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        linkedCancellationToken.CancelAfter(timeout);
+        using var linkedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        linkedCancellationTokenSource.CancelAfter(timeout);
 
-        result = _getUserDetailsBySidAsync != null
-            ? await _getUserDetailsBySidAsync(UserKey, linkedCancellationToken.Token)
+        return _getUserDetailsBySidAsync != null
+            ? await _getUserDetailsBySidAsync(UserKey, linkedCancellationTokenSource.Token)
             : null;
-
-        return result;
     }
 }
