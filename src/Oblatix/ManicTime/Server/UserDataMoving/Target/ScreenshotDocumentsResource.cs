@@ -10,13 +10,11 @@ namespace Oblatix.ManicTime.Server.UserDataMoving.Target
         public required DateTimeOffset ScreenshotTime { get; set; }
         public required long Sequence { get; set; }
 
-        public static ScreenshotDocumentsResource Create(string OpenIdConnectUserId, string environmentId, DateTimeOffset screenshotTime, long sequence)
+        public static ScreenshotDocumentsResource Create(string openIdConnectUserId, string environmentId, DateTimeOffset screenshotTime, long sequence)
         {
-            // In the initializer the left OpenIdConnectUserId is the property and the right one is
-            // the parameter of the same name.
             return new ScreenshotDocumentsResource()
             {
-                OpenIdConnectUserId = OpenIdConnectUserId,
+                OpenIdConnectUserId = openIdConnectUserId,
                 EnvironmentId = environmentId,
                 ScreenshotTime = screenshotTime,
                 Sequence = sequence
